@@ -18,6 +18,7 @@ public class ProgramTests : IDisposable
 	readonly string work = Directory.CreateTempSubdirectory().FullName;
 	readonly string proxy;
 	readonly Process server;
+	string List => Path.Combine(work, Folder + "FAQList.xml");
 
 	public ProgramTests()
 	{
@@ -54,7 +55,7 @@ public class ProgramTests : IDisposable
 	{
 		Directory.CreateDirectory(Path.Combine(work, Folder));
 		Run(proxy, Model, "tw");
-		var pages = XDocument.Load(Path.Combine(work, Folder + "FAQList.xml")).Root.Elements("PageNum").ToList();
+		var pages = XDocument.Load(List).Root.Elements("PageNum").ToList();
 		Assert.Equal(["1", "2"], pages.Select(p => p.Attribute("PageID").Value));
 		var expected = Entries("tw").Select((e, k) => $"{k / 3 + 1} " + string.Join("|", e.EnumerateObject()
 			.Select(f => f.Name + "=" + (f.Value.ValueKind == JsonValueKind.Null ? "" : f.Value.ToString()))));
@@ -85,7 +86,7 @@ public class ProgramTests : IDisposable
 	{
 		Directory.CreateDirectory(Path.Combine(work, Folder));
 		Run(proxy, Model, "tw", "extra");
-		var titles = XDocument.Load(Path.Combine(work, Folder + "FAQList.xml")).Descendants("FAQ").Select(f => f.Attribute("title").Value);
+		var titles = XDocument.Load(List).Descendants("FAQ").Select(f => f.Attribute("title").Value);
 		Assert.Equal(Entries("www").Select(e => e.GetProperty("title").GetString()), titles);
 	}
 
@@ -101,9 +102,8 @@ public class ProgramTests : IDisposable
 	string WriteStaleList()
 	{
 		Directory.CreateDirectory(Path.Combine(work, Folder));
-		string stale = Path.Combine(work, Folder + "FAQList.xml");
-		File.WriteAllText(stale, "<root />");
-		return stale;
+		File.WriteAllText(List, "<root />");
+		return List;
 	}
 
 	string Run(string proxyUrl, params string[] args)
