@@ -38,11 +38,9 @@ namespace LiveHelpDesk
 					result = GetMd5Hash(md5Hash, strStandard);
 				}
 				#endregion get Ver.
-				System.Net.WebClient webClient = new System.Net.WebClient();
 				#region GetFaqList
 				List<FAQ_Item> fAQList = new List<FAQ_Item>();
 				
-				fAQList.Clear();
 				int iPageNum = 1;
 				// At most 99 pages are requested. Paging stops at the first response that fails to
 				// deserialize. A failed download leaves result_string empty and reaches that same
@@ -146,9 +144,7 @@ namespace LiveHelpDesk
 					}
 					try
 					{
-						List<FAQ_Item> t = new List<FAQ_Item>();
-						t.Clear();
-						t = JsonDeserialize<List<FAQ_Item>>(result_string);
+						List<FAQ_Item> t = JsonDeserialize<List<FAQ_Item>>(result_string);
 						foreach(var item in t)
 						{
 							// The page tag lets the writer below group entries under their PageNum
