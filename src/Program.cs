@@ -49,13 +49,13 @@ namespace LiveHelpDesk
 				{
 					// The product name is escaped because model names can contain spaces and
 					// parentheses.
-					string arg_product = Uri.EscapeDataString(args[0].ToString());
+					string arg_product = Uri.EscapeDataString(args[0]);
 					string lang = "www";
 					// The language is taken only when exactly two arguments are given. With three
 					// or more it stays "www".
 					if(args.Length == 2)
 					{
-						lang = args[1].ToString();// "www", "tw", "cn"
+						lang = args[1];// "www", "tw", "cn"
 					}
 					string URI = "http://app.helpdesk.example/App/liveupdate?dType=get_faq_list"+
 						"&productName="+arg_product+
@@ -185,12 +185,12 @@ namespace LiveHelpDesk
 								XmlElement element2  = xmldoc.CreateElement("FAQ");
 								element2.SetAttribute("UniqueId", item.UniqueId.ToString());
 								// Null fields become empty attributes rather than being omitted.
-								element2.SetAttribute("title", item.title != null ? item.title.ToString() : "");
-								element2.SetAttribute("publishdate", item.publishdate != null ? item.publishdate.ToString() : "");
-								element2.SetAttribute("text", item.text != null ? item.text.ToString() : "");
-								element2.SetAttribute("url", item.url != null ? item.url.ToString() : "");
-								element2.SetAttribute("type", item.type != null ? item.type.ToString() : "");
-								element2.SetAttribute("productFaqUrl", item.productFaqUrl != null ? item.productFaqUrl.ToString() : "");
+								element2.SetAttribute("title", item.title != null ? item.title : "");
+								element2.SetAttribute("publishdate", item.publishdate != null ? item.publishdate : "");
+								element2.SetAttribute("text", item.text != null ? item.text : "");
+								element2.SetAttribute("url", item.url != null ? item.url : "");
+								element2.SetAttribute("type", item.type != null ? item.type : "");
+								element2.SetAttribute("productFaqUrl", item.productFaqUrl != null ? item.productFaqUrl : "");
 								element1.AppendChild(element2);
 							}
 						}
