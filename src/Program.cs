@@ -144,8 +144,8 @@ namespace LiveHelpDesk
 					}
 					try
 					{
-						List<FAQ_Item> t = JsonDeserialize<List<FAQ_Item>>(result_string);
-						foreach(var item in t)
+						List<FAQ_Item> pageList = JsonDeserialize<List<FAQ_Item>>(result_string);
+						foreach(var item in pageList)
 						{
 							// The page tag lets the writer below group entries under their PageNum
 							// element.
@@ -155,7 +155,7 @@ namespace LiveHelpDesk
 						// XML loop below writes pages 1 through this number, so an empty page
 						// still gets a PageNum element.
 						iPageNum = i;
-						fAQList.AddRange(t);
+						fAQList.AddRange(pageList);
 					}catch(Exception)
 					{
 						break;
@@ -170,28 +170,28 @@ namespace LiveHelpDesk
 					XmlElement root = xmldoc.DocumentElement;
 					xmldoc.InsertBefore(xmldecl, root);
 
-					XmlElement cutomer = xmldoc.CreateElement("root");
-					xmldoc.AppendChild(cutomer);
+					XmlElement rootElement = xmldoc.CreateElement("root");
+					xmldoc.AppendChild(rootElement);
 					
 					for(int i=1; i<=iPageNum; i++)
 					{
-						XmlElement element1 = xmldoc.CreateElement("PageNum");
-						element1.SetAttribute("PageID", i.ToString());
-						cutomer.AppendChild(element1);
+						XmlElement pageElement = xmldoc.CreateElement("PageNum");
+						pageElement.SetAttribute("PageID", i.ToString());
+						rootElement.AppendChild(pageElement);
 						foreach(var item in fAQList)
 						{
 							if(item.page == i)
 							{
-								XmlElement element2  = xmldoc.CreateElement("FAQ");
-								element2.SetAttribute("UniqueId", item.UniqueId.ToString());
+								XmlElement faqElement  = xmldoc.CreateElement("FAQ");
+								faqElement.SetAttribute("UniqueId", item.UniqueId.ToString());
 								// Null fields become empty attributes rather than being omitted.
-								element2.SetAttribute("title", item.title != null ? item.title : "");
-								element2.SetAttribute("publishdate", item.publishdate != null ? item.publishdate : "");
-								element2.SetAttribute("text", item.text != null ? item.text : "");
-								element2.SetAttribute("url", item.url != null ? item.url : "");
-								element2.SetAttribute("type", item.type != null ? item.type : "");
-								element2.SetAttribute("productFaqUrl", item.productFaqUrl != null ? item.productFaqUrl : "");
-								element1.AppendChild(element2);
+								faqElement.SetAttribute("title", item.title != null ? item.title : "");
+								faqElement.SetAttribute("publishdate", item.publishdate != null ? item.publishdate : "");
+								faqElement.SetAttribute("text", item.text != null ? item.text : "");
+								faqElement.SetAttribute("url", item.url != null ? item.url : "");
+								faqElement.SetAttribute("type", item.type != null ? item.type : "");
+								faqElement.SetAttribute("productFaqUrl", item.productFaqUrl != null ? item.productFaqUrl : "");
+								pageElement.AppendChild(faqElement);
 							}
 						}
 					}
